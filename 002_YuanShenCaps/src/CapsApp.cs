@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Windows.Media.Control;
+using YuanShenCaps;
 using Timer = System.Windows.Forms.Timer;
 
 internal sealed class CapsApp : ApplicationContext
@@ -151,7 +152,7 @@ internal sealed class CapsApp : ApplicationContext
         if (code >= 0)
         {
             int key = Marshal.ReadInt32(data);
-            int value = message.ToInt32();
+            int value = (int)message;
             bool down = value == Native.WmKeyDown || value == Native.WmSysKeyDown;
             bool up = value == Native.WmKeyUp || value == Native.WmSysKeyUp;
             // Returning nonzero swallows the key so the game never sees a bound press.
@@ -167,7 +168,7 @@ internal sealed class CapsApp : ApplicationContext
             bool down, up;
             // Offset 8 of the low-level mouse struct is mouseData, past the 8-byte point; MouseKey
             // turns it into a key code or 0 for unhandled messages.
-            int key = Hotkeys.MouseKey(message.ToInt32(), (uint)Marshal.ReadInt32(data, 8), out down, out up);
+            int key = Hotkeys.MouseKey((int)message, (uint)Marshal.ReadInt32(data, 8), out down, out up);
             if (key != 0 && HandleInput(key, down, up)) return (nint)1;
         }
         return Native.CallNextHookEx(mouseHook, code, message, data);

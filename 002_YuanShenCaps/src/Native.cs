@@ -4,6 +4,21 @@ using System.Text;
 
 internal static class Native
 {
+    internal const int WhKeyboardLL = 13;
+    internal const int WhMouseLL = 14;
+    internal const int WmKeyDown = 0x0100;
+    internal const int WmKeyUp = 0x0101;
+    internal const int WmSysKeyDown = 0x0104;
+    internal const int WmSysKeyUp = 0x0105;
+    internal const uint MessageFilterAdd = 1;
+    internal const int VK_ESCAPE = 0x1B;
+    internal const int VK_SHIFT = 0x10;
+    internal const int VK_CONTROL = 0x11;
+    internal const int VK_MENU = 0x12;
+    internal const int VK_LWIN = 0x5B;
+    internal const int VK_RWIN = 0x5C;
+    internal const int SW_SHOW = 5;
+
     /// <summary>
     /// Hook callbacks must stay referenced for as long as the hook is installed, or they can be
     /// collected while native code still calls them.

@@ -12,10 +12,14 @@ internal sealed class ProgramPicker : ScaledForm
 {
     private readonly Func<List<RunningProgram>> source;
     private readonly string[] existing;
-    private readonly ListView list;
-    private readonly ImageList icons;
-    private readonly SmoothLabel status;
-    private readonly SoftButton add;
+    private readonly ListView list = new ListView
+    {
+        View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false,
+        BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable
+    };
+    private readonly ImageList icons = new ImageList { ColorDepth = ColorDepth.Depth32Bit };
+    private readonly SmoothLabel status = new SmoothLabel { ForeColor = Theme.Muted };
+    private readonly SoftButton add = new SoftButton { Name = "AddProgram", Text = "添加", Primary = true, Enabled = false };
     private string chosen;
 
     internal string Chosen

@@ -48,7 +48,7 @@ internal sealed class SettingsWindow : ScaledForm {
     private readonly SmoothLabel programHint;
 
     private static Func<int> ReadPad = () => -1;
-    private static Func<string, string> Executable = Hotkeys.Executable;
+    private static Func<string, string> Executable = TargetPrograms.Normalize;
 
     // True while a hot key or gamepad chord is being recorded.
     internal bool IsRecording { get { return recording >= 0 || recordingPad >= 0; } }

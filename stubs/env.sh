@@ -1,0 +1,4 @@
+# Puts the stand-ins in stubs/ where Mono and Process.Start look: the desktop DLLs built into
+# build/native, and schtasks.exe on PATH. Sourced by build.sh and run.sh from the project's root.
+export LD_LIBRARY_PATH="$PWD/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PATH="$PWD/stubs:$PATH"
