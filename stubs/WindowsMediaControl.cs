@@ -57,8 +57,7 @@ namespace Windows.Media.Control {
 
         public GlobalSystemMediaTransportControlsSessionTimelineProperties GetTimelineProperties() {
             SessionFile file = SessionFile.Read(path);
-            return new GlobalSystemMediaTransportControlsSessionTimelineProperties(TimeSpan.FromSeconds(file.Position),
-                TimeSpan.FromSeconds(file.Duration), file.Written);
+            return new GlobalSystemMediaTransportControlsSessionTimelineProperties(Ticks(file.Position), Ticks(file.Duration), file.Written);
         }
 
         public Task<bool> TryTogglePlayPauseAsync() {
@@ -79,7 +78,7 @@ namespace Windows.Media.Control {
         public Task<bool> TryChangePlaybackPositionAsync(long requestedPlaybackPosition) {
             return Task.Run(() => {
                 SessionFile file = SessionFile.Read(path);
-                double seconds = TimeSpan.FromTicks(requestedPlaybackPosition).TotalSeconds;
+                double seconds = (double)requestedPlaybackPosition / TimeSpan.TicksPerSecond;
                 // A closed or unseekable player, or a position outside the video, refuses the change.
                 if (file.State == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed || !file.Seekable
                     || seconds < 0 || (file.Duration > 0 && seconds > file.Duration)) return false;
@@ -87,6 +86,9 @@ namespace Windows.Media.Control {
                 return true;
             });
         }
+
+        // TimeSpan.FromSeconds rounds to milliseconds; the file's seconds are kept whole.
+        static TimeSpan Ticks(double seconds) { return TimeSpan.FromTicks((long)(seconds * TimeSpan.TicksPerSecond)); }
 
         // A closed session has no player left to take a change.
         Task<bool> Change(Func<SessionFile, GlobalSystemMediaTransportControlsSessionPlaybackStatus> next) {
