@@ -53,6 +53,94 @@ internal sealed class SettingsWindow : ScaledForm {
     // True while a hot key or gamepad chord is being recorded.
     internal bool IsRecording { get { return recording >= 0 || recordingPad >= 0; } }
 
+    internal SettingsWindow(AppSettings settings, Action<AppSettings> save, UpdateService updater, Icon icon, Func<int> readGamepad)
+        : base(new Size(640, 960), false) {
+        this.save = save; this.updater = updater; this.readGamepad = readGamepad;
+        // The window edits copies; the caller's settings change only through save.
+        original = settings;
+        seekSeconds = settings.SeekSeconds;
+        bindingKeys = Hotkeys.KeysFor(settings);
+        padChords = GamepadChords.For(settings);
+        programs = new List<string>(settings.Programs);
+        Text = "猫娘视频遥控器 · 设置与更新";
+        Icon = icon;
+
+        Add(this, new SmoothLabel { Text = "设置与更新", TextAlign = ContentAlignment.MiddleLeft }, 28, 20, 400, 36, 22, FontStyle.Bold);
+        Add(this, new SmoothLabel { Text = "当前版本 v" + Program.VersionText, ForeColor = Theme.Muted }, 28, 58, 584, 20);
+
+        // The video filter.
+        var filter = Add(this, new Card(), 20, 92, 600, 120);
+        Add(filter, new SmoothLabel { Text = "视频关键词", TextAlign = ContentAlignment.MiddleLeft }, 20, 14, 300, 24, 15, FontStyle.Bold);
+        keywords = new TextBox { Name = "Keywords", Text = settings.Keywords ?? "" };
+        Add(filter, new RoundedInput(keywords, "留空则不限制视频内容"), 20, 44, 432, 38, 14);
+        var restore = new SoftButton { Name = "RestoreKeywords", Text = "恢复默认", Quiet = true, TextPixels = 13 };
+        restore.Click += RestoreDefaultKeywords;
+        Add(filter, restore, 464, 43, 116, 40);
+        keywordPreview = Add(filter, new SmoothLabel { Name = "KeywordPreview", ForeColor = Theme.Muted }, 20, 90, 560, 20);
+
+        // The three hot keys, keyboard and gamepad side by side.
+        var keys = Add(this, new Card(), 20, 228, 600, 300);
+        Add(keys, new SmoothLabel { Text = "快捷键", TextAlign = ContentAlignment.MiddleLeft }, 20, 14, 300, 24, 15, FontStyle.Bold);
+        Add(keys, new SmoothLabel { Text = "功能", ForeColor = Theme.Muted }, 20, 46, 150, 18, 12);
+        Add(keys, new SmoothLabel { Text = "键盘 / 鼠标", ForeColor = Theme.Muted }, 180, 46, 190, 18, 12);
+        Add(keys, new SmoothLabel { Text = "手柄", ForeColor = Theme.Muted }, 384, 46, 196, 18, 12);
+        actionLabels = new SmoothLabel[3]; bindingButtons = new SoftButton[3]; padButtons = new SoftButton[3];
+        for (int i = 0; i < 3; i++) {
+            int index = i, y = 68 + i * 46;
+            actionLabels[i] = Add(keys, new SmoothLabel { Text = i == 0 ? "暂停 / 继续" : "", TextAlign = ContentAlignment.MiddleLeft }, 20, y, 150, 40, 14, FontStyle.Bold);
+            bindingButtons[i] = Add(keys, new SoftButton { Name = "Key" + i }, 180, y, 190, 40);
+            bindingButtons[i].Click += delegate { BeginRecording(index); };
+            padButtons[i] = Add(keys, new SoftButton { Name = "Pad" + i, TextPixels = 13 }, 384, y, 196, 40);
+            padButtons[i].Click += delegate { BeginGamepadRecording(index); };
+        }
+        bindingHint = Add(keys, new SmoothLabel { Name = "BindingHint", ForeColor = Theme.Muted }, 20, 206, 560, 38);
+        seekButton = Add(keys, new SoftButton { Name = "SeekSeconds" }, 20, 248, 132, 36);
+        seekButton.Click += CycleSeek;
+        var reset = Add(keys, new SoftButton { Name = "ResetKeys", Text = "恢复默认按键", TextPixels = 13 }, 164, 248, 132, 36);
+        reset.Click += ResetKeys;
+        var clear = Add(keys, new SoftButton { Name = "ClearPads", Text = "清除手柄组合", TextPixels = 13 }, 308, 248, 132, 36);
+        clear.Click += ClearGamepadChords;
+        // Fast enough to catch a short press; 30 polls without a pad take 1.5 seconds.
+        padTimer = new Timer { Interval = 50 };
+        padTimer.Tick += PollGamepad;
+
+        // The programs the hot keys work in.
+        var scope = Add(this, new Card(), 20, 544, 600, 232);
+        Add(scope, new SmoothLabel { Text = "生效程序", TextAlign = ContentAlignment.MiddleLeft }, 20, 14, 300, 24, 15, FontStyle.Bold);
+        presetButtons = new SoftButton[TargetPrograms.Mihoyo.Length];
+        for (int i = 0; i < presetButtons.Length; i++) {
+            GamePreset preset = TargetPrograms.Mihoyo[i];
+            presetButtons[i] = Add(scope, new SoftButton { Name = "Preset" + i, TextPixels = 13 }, 20 + i * 142, 46, 130, 36);
+            presetButtons[i].Click += delegate { TogglePreset(preset); };
+        }
+        Add(scope, new SmoothLabel { Text = "其他程序", ForeColor = Theme.Muted }, 20, 94, 200, 18, 12);
+        customPrograms = Add(scope, new ChipList { Name = "CustomPrograms", EmptyText = "还没有添加其他程序" }, 20, 118, 420, 72);
+        customPrograms.Removed += ProgramRemoved;
+        var pick = Add(scope, new SoftButton { Name = "PickProgram", Text = "添加程序…", TextPixels = 13 }, 452, 118, 128, 36);
+        pick.Click += PickProgramClicked;
+        programHint = Add(scope, new SmoothLabel { Name = "ProgramHint", ForeColor = Theme.Muted }, 20, 198, 560, 20);
+
+        // Updates and the release notes.
+        var update = Add(this, new Card(), 20, 792, 600, 84);
+        Add(update, new SmoothLabel { Text = "更新", TextAlign = ContentAlignment.MiddleLeft }, 20, 14, 200, 24, 15, FontStyle.Bold);
+        updateStatus = Add(update, new SmoothLabel { Name = "UpdateStatus" }, 20, 46, 300, 22);
+        var changelog = Add(update, new SoftButton { Name = "ShowChangelog", Text = "更新日志", Quiet = true, TextPixels = 13 }, 336, 30, 112, 36);
+        changelog.Click += ShowChangelog;
+        checkButton = Add(update, new SoftButton { Name = "CheckUpdate" }, 460, 30, 120, 36);
+        checkButton.Click += CheckOrInstall;
+
+        footerNote = Add(this, new SmoothLabel { Name = "FooterNote", TextAlign = ContentAlignment.MiddleLeft }, 28, 900, 320, 40);
+        var cancel = Add(this, new SoftButton { Name = "CancelSettings", Text = "取消" }, 372, 900, 112, 40);
+        cancel.Click += CancelClicked;
+        saveButton = Add(this, new SoftButton { Name = "SaveSettings", Text = "保存设置", Primary = true }, 496, 900, 124, 40);
+        saveButton.Click += SaveClicked;
+        CancelButton = cancel;
+
+        keywords.TextChanged += KeywordsChanged;
+        updater.Changed += RefreshUpdate;
+        RefreshKeywordPreview(); RefreshSeek(); RefreshPrograms(); RefreshBindings();
+    }
+
     private void TogglePreset(GamePreset preset) {
         // Clicking an enabled preset removes all its processes; the last program cannot be
         // removed, so the list is never empty.
