@@ -101,6 +101,31 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void AKeyIsTakenOnlyWhenSupportedFreeAndPressedAlone()
+    {
+        Click(window, "Key0");
+        // The menu key is not offered, → already seeks forward, and Ctrl+A is a combination.
+        Assert.True(window.RecordKey(0x5D));
+        Assert.StartsWith("请松开组合键", Hint);
+        Assert.True(window.RecordKey(39));
+        Assert.StartsWith("这个按键已分配给其他功能", Hint);
+        Run.Tool("xdotool", "keydown ctrl");
+        try { Assert.True(window.RecordKey(65)); }
+        finally { Run.Tool("xdotool", "keyup ctrl"); }
+        Assert.StartsWith("请松开组合键", Hint);
+        Assert.True(window.IsRecording);
+
+        // Its own key is no clash.
+        Assert.True(window.RecordKey(20));
+        Assert.False(window.IsRecording);
+        Click(window, "Key0");
+        Assert.True(window.RecordKey(65));
+        Assert.False(window.IsRecording);
+        Assert.Equal(65, window.Draft().ToggleKey);
+        Assert.Equal("A", Find(window, "Key0").Text);
+    }
+
+    [Fact]
     public void AChordIsTakenOnReleaseUnlessItOverlapsAnotherAction()
     {
         const int lb = GamepadChords.LeftShoulder, a = 0x1000;

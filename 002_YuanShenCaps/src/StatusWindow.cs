@@ -56,7 +56,12 @@ internal sealed class StatusWindow : ScaledForm
         toggleButton.Click += (sender, e) => { toggle(); RefreshStatus(); };
         Add(stateCard, toggleButton, 368, 26, 132, 40);
 
-        var bindings = Add(this, new Card(), 20, 180, 520, 208);
+        // The last action comes first; the app's opening message points to the keys below it.
+        var recent = Add(this, new Card(), 20, 180, 520, 104);
+        Add(recent, new SmoothLabel { Text = "最近操作", ForeColor = Theme.Muted }, 20, 14, 200, 20, 12, FontStyle.Bold);
+        Add(recent, last, 20, 40, 480, 52, 13);
+
+        var bindings = Add(this, new Card(), 20, 300, 520, 208);
         Add(bindings, new SmoothLabel { Text = "快捷键", TextAlign = ContentAlignment.MiddleLeft }, 20, 14, 120, 24, 15, FontStyle.Bold);
         Add(bindings, scope, 140, 14, 360, 24, 13);
         Add(bindings, new SmoothLabel { Text = "功能", ForeColor = Theme.Muted }, 20, 48, 140, 18, 12);
@@ -69,10 +74,6 @@ internal sealed class StatusWindow : ScaledForm
             keys[i] = Add(bindings, new Pill { Name = "Key" + i }, 170, y, 150, 32, 13, FontStyle.Bold);
             chords[i] = Add(bindings, new SmoothLabel { Name = "Chord" + i, TextAlign = ContentAlignment.MiddleLeft }, 340, y, 160, 32, 13);
         }
-
-        var recent = Add(this, new Card(), 20, 404, 520, 104);
-        Add(recent, new SmoothLabel { Text = "最近操作", ForeColor = Theme.Muted }, 20, 14, 200, 20, 12, FontStyle.Bold);
-        Add(recent, last, 20, 40, 480, 52, 13);
 
         var settings = new SoftButton { Name = "OpenSettings", Text = "设置与更新…" };
         settings.Click += (sender, e) => openSettings();
