@@ -10,4 +10,4 @@ dotnet build tests/Tests.csproj
 data=$(mktemp -d)
 export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" HOME="$data/home"
 export XDG_DATA_HOME="$data/local" XDG_DESKTOP_DIR="$data/Desktop"
-xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/Tests.csproj --no-build
+xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests/Tests.csproj --no-build "$@"

@@ -50,7 +50,7 @@ public class AppSettingsTests
     [InlineData("{ not json")]
     [InlineData("{\"SeekSeconds\": 7}")]
     [InlineData("{\"ToggleKey\": 37}")]
-    [InlineData("{\"Programs\": [\"\", \"a<b\"]}")]
+    [InlineData("{\"Programs\": [\"\", \".exe\"]}")]
     public void BrokenFileGivesDefaultsAndWarning(string text)
     {
         string path = NewPath();
@@ -80,24 +80,30 @@ public class AppSettingsTests
         Assert.Equal(new[] { "BH3", "StarRail" }, loaded.Programs);
     }
 
-    public static TheoryData<Action<AppSettings>, string> Refusals = new TheoryData<Action<AppSettings>, string>
+    private static readonly Action<AppSettings>[] Changes =
     {
-        { s => s.ForwardKey = s.ToggleKey, "三个功能需要使用不同的按键" },
-        { s => s.ToggleKey = 0x10, "请选择单个键盘键" },
-        { s => { s.GamepadToggle = GamepadChords.LeftShoulder; s.GamepadForward = GamepadChords.LeftShoulder | 0x1000; }, "手柄组合不能与其他功能相同" },
-        { s => s.GamepadBackward = 0x1000 | 0x2000 | 0x4000 | 0x8000, "手柄组合最多 3 个键" },
-        { s => s.Programs = new string[0], "请至少选择一个生效程序" },
-        { s => s.Programs = new[] { "BH3.exe" }, "生效程序名称无效" },
-        { s => s.SeekSeconds = 4, "秒数只能是" },
+        s => s.ForwardKey = s.ToggleKey,
+        s => s.ToggleKey = 0x10,
+        s => { s.GamepadToggle = GamepadChords.LeftShoulder; s.GamepadForward = GamepadChords.LeftShoulder | 0x1000; },
+        s => s.GamepadBackward = 0x1000 | 0x2000 | 0x4000 | 0x8000,
+        s => s.Programs = new string[0],
+        s => s.Programs = new[] { "BH3.exe" },
+        s => s.SeekSeconds = 4,
     };
 
     [Theory]
-    [MemberData(nameof(Refusals))]
-    public void ValidateRefuses(Action<AppSettings> change, string message)
+    [InlineData(0, "三个功能需要使用不同的按键")]
+    [InlineData(1, "请选择单个键盘键")]
+    [InlineData(2, "手柄组合不能与其他功能相同")]
+    [InlineData(3, "手柄组合最多 3 个键")]
+    [InlineData(4, "请至少选择一个生效程序")]
+    [InlineData(5, "生效程序名称无效")]
+    [InlineData(6, "秒数只能是")]
+    public void ValidateRefuses(int change, string message)
     {
         var settings = new AppSettings();
         settings.Validate();
-        change(settings);
+        Changes[change](settings);
 
         var error = Assert.Throws<ArgumentException>(() => settings.Validate());
         Assert.Contains(message, error.Message);

@@ -32,6 +32,14 @@ public class ProgramTests : IDisposable
         }
     }
 
+    // Message boxes open in the middle of the screen, and the window under the pointer takes the keys.
+    private static void Answer(string title, string keys)
+    {
+        Assert.True(Run.Until(() => Run.Shows(title)));
+        Run.Tool("xdotool", "mousemove 640 400");
+        Run.Tool("xdotool", "key --delay 200 " + keys);
+    }
+
     private static bool Running()
     {
         return Run.Until(() => Run.Read(Program.StateFile).StartsWith("Running"));
@@ -43,7 +51,7 @@ public class ProgramTests : IDisposable
         using (Run.Mono("GenshinBiliCaps.exe", "--show-status"))
         {
             Assert.True(Running());
-            Assert.True(Run.Until(() => Run.Tool("xdotool", "search --name 状态面板").Length > 0));
+            Assert.True(Run.Until(() => Run.Shows("猫娘视频遥控器 · 状态面板")));
         }
     }
 
@@ -62,7 +70,7 @@ public class ProgramTests : IDisposable
     {
         string session = Run.Session("chrome", "App=chrome.exe;Title=示例视频;Artist=示例UP主;State=Paused;Position=60;Duration=300;Seekable=true");
 
-        Assert.Equal(0, Finish(Run.Mono("GenshinBiliCaps.exe", "--test-seek")));
+        Assert.True(0 == Finish(Run.Mono("GenshinBiliCaps.exe", "--test-seek")), Run.Read(Program.StateFile));
 
         string report = File.ReadAllText(Path.Combine(Program.DataDir, "seek-test.txt"));
         Assert.Contains("ForwardAccepted=True\nAfterForward=65", report);
@@ -98,5 +106,37 @@ public class ProgramTests : IDisposable
         Assert.Equal(0, Finish(Run.Mono("NekoLauncher.exe", "")));
 
         Assert.True(Running());
+    }
+
+    [Fact]
+    public void LauncherSaysWhenTheRemoteIsMissing()
+    {
+        using (Process launcherProcess = Run.Mono("NekoLauncher.exe", ""))
+        {
+            Answer("猫娘视频遥控器", "Return");
+            Assert.Equal(1, Finish(launcherProcess));
+        }
+    }
+
+    [Fact]
+    public void UninstallRemovesTheProgramAndKeepsTheSettings()
+    {
+        var integration = new launcher::DesktopIntegration();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GenshinBiliCaps.exe"), integration.Executable);
+        using (Stream payload = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NekoLauncher.exe")))
+            integration.Register(payload);
+        new AppSettings { Keywords = "攻略" }.Save(Program.SettingsFile);
+
+        Assert.Equal(0, Finish(Run.Mono(integration.Launcher, "--uninstall")));
+        // The copy in the temp folder asks first, with 否 as the default; Tab moves to 是.
+        Answer("卸载猫娘视频遥控器", "Tab space");
+        Answer("卸载完成", "Return");
+
+        Assert.True(Run.Until(() => !File.Exists(integration.Launcher)));
+        Assert.False(File.Exists(integration.Executable));
+        using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(launcher::DesktopIntegration.UninstallKey))
+            Assert.Null(entry);
+        Assert.True(File.Exists(Program.SettingsFile));
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "NekoUninstall-*.exe"));
     }
 }

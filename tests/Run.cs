@@ -41,6 +41,20 @@ internal static class Run
         return true;
     }
 
+    // A visible top-level window of any program on the display has this title.
+    internal static bool Shows(string title)
+    {
+        bool found = false;
+        Native.EnumWindows((window, data) =>
+        {
+            var text = new System.Text.StringBuilder(512);
+            Native.GetWindowText(window, text, text.Capacity);
+            found = Native.IsWindowVisible(window) && text.ToString() == title;
+            return !found;
+        }, IntPtr.Zero);
+        return found;
+    }
+
     internal static string Read(string path)
     {
         try { return File.ReadAllText(path); }
