@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -15,13 +14,10 @@ public class DesktopTests : IDisposable
 {
     private static readonly string PadFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "xinput-pad0");
-    private readonly SynchronizationContext outer = SynchronizationContext.Current;
     private CapsApp app;
 
     public DesktopTests()
     {
-        // As under Application.Run, what the app awaits comes back on its own thread.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Run.ClearSessions();
         File.Delete(PadFile);
         File.Delete(Program.SettingsFile);
@@ -29,10 +25,12 @@ public class DesktopTests : IDisposable
 
     public void Dispose()
     {
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-        if (app != null) app.Dispose();
+        Run.OnDesktop(() =>
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+            if (app != null) app.Dispose();
+        });
         File.Delete(PadFile);
-        SynchronizationContext.SetSynchronizationContext(outer);
     }
 
     private CapsApp Start(AppSettings settings)
@@ -92,141 +90,165 @@ public class DesktopTests : IDisposable
     [Fact]
     public void StatusPanelShowsTheBindingsAndFollowsTheToggle()
     {
-        Start(new AppSettings { GamepadToggle = GamepadChords.LeftShoulder | GamepadChords.RightShoulder, SeekSeconds = 10 }).ShowStatusWindow();
-        StatusWindow panel = Open<StatusWindow>();
+        Run.OnDesktop(() =>
+        {
+            Start(new AppSettings { GamepadToggle = GamepadChords.LeftShoulder | GamepadChords.RightShoulder, SeekSeconds = 10 }).ShowStatusWindow();
+            StatusWindow panel = Open<StatusWindow>();
 
-        Assert.Equal("Caps Lock", Find(panel, "Key0").Text);
-        Assert.Equal("LB+RB", Find(panel, "Chord0").Text);
-        Assert.Contains(AllControls(panel), control => control.Text == "后退 10 秒");
-        ((Button)Find(panel, "ToggleHotkeys")).PerformClick();
+            Assert.Equal("Caps Lock", Find(panel, "Key0").Text);
+            Assert.Equal("LB+RB", Find(panel, "Chord0").Text);
+            Assert.Contains(AllControls(panel), control => control.Text == "后退 10 秒");
+            ((Button)Find(panel, "ToggleHotkeys")).PerformClick();
 
-        Assert.True(Run.Until(() => Find(panel, "HotkeyState").Text.Contains("暂停")));
-        Assert.Equal("启用快捷键", Find(panel, "ToggleHotkeys").Text);
+            Assert.True(Run.Until(() => Find(panel, "HotkeyState").Text.Contains("暂停")));
+            Assert.Equal("启用快捷键", Find(panel, "ToggleHotkeys").Text);
+        });
     }
 
     [Fact]
     public void SettingsRecordAKeyThroughTheHookAndSave()
     {
-        Start(new AppSettings()).ShowSettingsWindow();
-        SettingsWindow settings = Open<SettingsWindow>();
-        ((Button)Find(settings, "Key0")).PerformClick();
-        PointAt(settings);
+        Run.OnDesktop(() =>
+        {
+            Start(new AppSettings()).ShowSettingsWindow();
+            SettingsWindow settings = Open<SettingsWindow>();
+            ((Button)Find(settings, "Key0")).PerformClick();
+            PointAt(settings);
 
-        Run.Tool("xdotool", "key F8");
+            Run.Tool("xdotool", "key F8");
 
-        Assert.True(Run.Until(() => Find(settings, "Key0").Text == "F8"));
-        ((Button)Find(settings, "SeekSeconds")).PerformClick();
-        ((Button)Find(settings, "SaveSettings")).PerformClick();
-        Assert.True(settings.IsDisposed);
-        string warning;
-        AppSettings saved = AppSettings.Load(Program.SettingsFile, out warning);
-        Assert.Equal(0x77, saved.ToggleKey);
-        Assert.Equal(10, saved.SeekSeconds);
+            Assert.True(Run.Until(() => Find(settings, "Key0").Text == "F8"));
+            ((Button)Find(settings, "SeekSeconds")).PerformClick();
+            ((Button)Find(settings, "SaveSettings")).PerformClick();
+            Assert.True(settings.IsDisposed);
+            string warning;
+            AppSettings saved = AppSettings.Load(Program.SettingsFile, out warning);
+            Assert.Equal(0x77, saved.ToggleKey);
+            Assert.Equal(10, saved.SeekSeconds);
+        });
     }
 
     [Fact]
     public void ChangelogOpensFromTheSettings()
     {
-        Start(new AppSettings()).ShowSettingsWindow();
-        ((Button)Find(Open<SettingsWindow>(), "ShowChangelog")).PerformClick();
+        Run.OnDesktop(() =>
+        {
+            Start(new AppSettings()).ShowSettingsWindow();
+            ((Button)Find(Open<SettingsWindow>(), "ShowChangelog")).PerformClick();
 
-        ChangelogWindow changelog = Open<ChangelogWindow>();
+            ChangelogWindow changelog = Open<ChangelogWindow>();
 
-        Assert.StartsWith("v1.2.11", Find(changelog, "ReleaseHistory").Text);
+            Assert.StartsWith("v1.2.11", Find(changelog, "ReleaseHistory").Text);
+        });
     }
 
     [Fact]
     public void DiagnosticsShowTheRecognitionReport()
     {
-        Run.Session("client", "App=bilibili;Title=深渊攻略;Artist=影月月;State=Paused;Duration=300");
-        Start(new AppSettings()).ShowDiagnosticsWindow();
-        DiagnosticsWindow diagnostics = Open<DiagnosticsWindow>();
-        TextBox report = AllControls(diagnostics).OfType<TextBox>().Single();
+        Run.OnDesktop(() =>
+        {
+            Run.Session("client", "App=bilibili;Title=深渊攻略;Artist=影月月;State=Paused;Duration=300");
+            Start(new AppSettings()).ShowDiagnosticsWindow();
+            DiagnosticsWindow diagnostics = Open<DiagnosticsWindow>();
+            TextBox report = AllControls(diagnostics).OfType<TextBox>().Single();
 
-        Assert.True(Run.Until(() => report.Text.Contains("结果：已识别《深渊攻略》")));
+            Assert.True(Run.Until(() => report.Text.Contains("结果：已识别《深渊攻略》")));
+        });
     }
 
     [Fact]
     public void ProgramPickerAddsARunningProgramNotYetChosen()
     {
-        var running = new List<RunningProgram>
+        Run.OnDesktop(() =>
         {
-            new RunningProgram { Name = "YuanShen", Title = "原神" },
-            new RunningProgram { Name = "notepad", Title = "记事本" }
-        };
-        using (var picker = new ProgramPicker(new[] { "YuanShen" }, () => running))
-        {
-            picker.Show();
-            Assert.True(Run.Until(() => picker.Count == 2));
-            Button add = (Button)Find(picker, "AddProgram");
+            var running = new List<RunningProgram>
+            {
+                new RunningProgram { Name = "YuanShen", Title = "原神" },
+                new RunningProgram { Name = "notepad", Title = "记事本" }
+            };
+            using (var picker = new ProgramPicker(new[] { "YuanShen" }, () => running))
+            {
+                picker.Show();
+                Assert.True(Run.Until(() => picker.Count == 2));
+                Button add = (Button)Find(picker, "AddProgram");
 
-            picker.Pick("YuanShen");
-            Assert.False(add.Enabled);
-            picker.Pick("notepad");
-            add.PerformClick();
+                picker.Pick("YuanShen");
+                Assert.False(add.Enabled);
+                picker.Pick("notepad");
+                add.PerformClick();
 
-            Assert.Equal(DialogResult.OK, picker.DialogResult);
-            Assert.Equal("notepad", picker.Chosen);
-        }
+                Assert.Equal(DialogResult.OK, picker.DialogResult);
+                Assert.Equal("notepad", picker.Chosen);
+            }
+        });
     }
 
     [Fact]
     public void HotKeysControlTheVideoOnlyWhileTheGameIsInFront()
     {
-        string session = Run.Session("chrome", "App=chrome.exe;Title=深渊攻略;State=Paused;Position=60;Duration=300;Seekable=true");
-        Start(ForThisProcess());
-        Form game = Game();
+        Run.OnDesktop(() =>
+        {
+            string session = Run.Session("chrome", "App=chrome.exe;Title=深渊攻略;State=Paused;Position=60;Duration=300;Seekable=true");
+            Start(ForThisProcess());
+            Form game = Game();
 
-        Run.Tool("xdotool", "key Right");
-        Assert.True(Run.Until(() => Says(session, "Position=65")));
-        Run.Tool("xdotool", "key Caps_Lock");
-        Assert.True(Run.Until(() => Says(session, "State=Playing")));
+            Run.Tool("xdotool", "key Right");
+            Assert.True(Run.Until(() => Says(session, "Position=65")));
+            Run.Tool("xdotool", "key Caps_Lock");
+            Assert.True(Run.Until(() => Says(session, "State=Playing")));
 
-        // Over the bare desktop no target program is in front, and the key passes through.
-        Run.Tool("xdotool", "mousemove 900 400");
-        Run.Tool("xdotool", "key Caps_Lock");
-        Assert.False(Run.Until(() => Says(session, "State=Paused"), 2000));
-        game.Dispose();
+            // Over the bare desktop no target program is in front, and the key passes through.
+            Run.Tool("xdotool", "mousemove 900 400");
+            Run.Tool("xdotool", "key Caps_Lock");
+            Assert.False(Run.Until(() => Says(session, "State=Paused"), 2000));
+            game.Dispose();
+        });
     }
 
     [Fact]
     public void GamepadChordTogglesTheVideo()
     {
-        string session = Run.Session("client", "App=bilibili;Title=深渊攻略;State=Playing;Duration=300");
-        File.WriteAllText(PadFile, "0 0 0");
-        AppSettings settings = ForThisProcess();
-        settings.GamepadToggle = GamepadChords.LeftShoulder | GamepadChords.RightShoulder;
-        var reader = (GamepadReader)typeof(CapsApp).GetField("gamepad", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Start(settings));
-        Game();
-        // The reader looks for a pad that isn't connected yet about once a second.
-        Assert.True(Run.Until(() => reader.Current == 0));
+        Run.OnDesktop(() =>
+        {
+            string session = Run.Session("client", "App=bilibili;Title=深渊攻略;State=Playing;Duration=300");
+            File.WriteAllText(PadFile, "0 0 0");
+            AppSettings settings = ForThisProcess();
+            settings.GamepadToggle = GamepadChords.LeftShoulder | GamepadChords.RightShoulder;
+            var reader = (GamepadReader)typeof(CapsApp).GetField("gamepad", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Start(settings));
+            Game();
+            // The reader looks for a pad that isn't connected yet about once a second.
+            Assert.True(Run.Until(() => reader.Current == 0));
 
-        File.WriteAllText(PadFile, "0x0300 0 0");
-        Run.Until(() => false, 300);
-        File.WriteAllText(PadFile, "0 0 0");
+            File.WriteAllText(PadFile, "0x0300 0 0");
+            Run.Until(() => false, 300);
+            File.WriteAllText(PadFile, "0 0 0");
 
-        Assert.True(Run.Until(() => Says(session, "State=Paused")));
+            Assert.True(Run.Until(() => Says(session, "State=Paused")));
+        });
     }
 
     [Fact]
     public void TrayMenuPausesStopsTheLogonStartAndExits()
     {
-        string task = Path.Combine(Path.GetTempPath(), "startup.xml");
-        File.WriteAllText(task, "<Task/>");
-        Run.Tool("schtasks.exe", "/Create /F /TN GenshinBiliCaps /XML \"" + task + "\"");
-        string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "schtasks", "GenshinBiliCaps.xml");
-        Assert.True(File.Exists(stored));
-        CapsApp remote = Start(new AppSettings());
-        bool exited = false;
-        remote.ThreadExit += delegate { exited = true; };
-        var tray = (NotifyIcon)typeof(CapsApp).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(remote);
-        Func<string, ToolStripItem> item = text => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
+        Run.OnDesktop(() =>
+        {
+            string task = Path.Combine(Path.GetTempPath(), "startup.xml");
+            File.WriteAllText(task, "<Task/>");
+            Run.Tool("schtasks.exe", "/Create /F /TN GenshinBiliCaps /XML \"" + task + "\"");
+            string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "schtasks", "GenshinBiliCaps.xml");
+            Assert.True(File.Exists(stored));
+            CapsApp remote = Start(new AppSettings());
+            bool exited = false;
+            remote.ThreadExit += delegate { exited = true; };
+            var tray = (NotifyIcon)typeof(CapsApp).GetField("tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(remote);
+            Func<string, ToolStripItem> item = text => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
-        item("启用快捷键").PerformClick();
-        Assert.EndsWith("已暂停", tray.Text);
-        item("关闭登录自启动").PerformClick();
-        Assert.True(Run.Until(() => !File.Exists(stored)));
-        item("退出遥控器").PerformClick();
-        Assert.True(exited);
+            item("启用快捷键").PerformClick();
+            Assert.EndsWith("已暂停", tray.Text);
+            item("关闭登录自启动").PerformClick();
+            Assert.True(Run.Until(() => !File.Exists(stored)));
+            item("退出遥控器").PerformClick();
+            Assert.True(exited);
+        });
     }
 }

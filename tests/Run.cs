@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -10,6 +12,46 @@ internal static class Run
 {
     internal static readonly string Sessions = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MediaSessions");
+
+    private static readonly BlockingCollection<Action> desktopWork = new BlockingCollection<Action>();
+    private static readonly Thread desktop = StartDesktop();
+
+    // Every window of the tests lives on this one thread, as the program's live on its own: under
+    // Mono the work that any window awaits comes back to the thread that made the first one.
+    private static Thread StartDesktop()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (Action work in desktopWork.GetConsumingEnumerable()) work();
+        }) { IsBackground = true, Name = "Desktop" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    internal static T OnDesktop<T>(Func<T> body)
+    {
+        T result = default(T);
+        ExceptionDispatchInfo failure = null;
+        using (var done = new ManualResetEventSlim())
+        {
+            desktopWork.Add(() =>
+            {
+                try { result = body(); }
+                catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
+                finally { done.Set(); }
+            });
+            done.Wait();
+        }
+        if (failure != null) failure.Throw();
+        return result;
+    }
+
+    internal static void OnDesktop(Action body)
+    {
+        OnDesktop(() => { body(); return true; });
+    }
 
     internal static Process Mono(string program, string arguments)
     {
@@ -28,14 +70,14 @@ internal static class Run
         }
     }
 
-    // Waits for a condition while this thread's windows go on handling their messages.
+    // Waits for a condition while the windows go on handling their messages.
     internal static bool Until(Func<bool> done, int milliseconds = 20000)
     {
         var clock = Stopwatch.StartNew();
         while (!done())
         {
             if (clock.ElapsedMilliseconds > milliseconds) return false;
-            Application.DoEvents();
+            if (Thread.CurrentThread == desktop) Application.DoEvents();
             Thread.Sleep(20);
         }
         return true;

@@ -15,10 +15,10 @@ public class SettingsTests : IDisposable
     public SettingsTests()
     {
         updater = new UpdateService(() => saved, () => false, _ => { });
-        window = new SettingsWindow(saved, _ => { }, updater, null, () => -1);
+        window = Run.OnDesktop(() => new SettingsWindow(saved, _ => { }, updater, null, () => -1));
     }
 
-    public void Dispose() { window.Dispose(); updater.Dispose(); }
+    public void Dispose() { Run.OnDesktop(window.Dispose); updater.Dispose(); }
 
     private static Control Find(Form form, string name) { return form.Controls.Find(name, true).Single(); }
 
@@ -37,7 +37,7 @@ public class SettingsTests : IDisposable
     {
         var settings = new AppSettings { Keywords = "影月月", ToggleKey = 4, GamepadToggle = 0x1000, SeekSeconds = 10, Programs = new[] { "StarRail", "notepad" } };
         AppSettings stored = null;
-        using (var edit = new SettingsWindow(settings, value => stored = value, updater, null, () => -1))
+        using (var edit = Run.OnDesktop(() => new SettingsWindow(settings, value => stored = value, updater, null, () => -1)))
         {
             Assert.Equal(new[] { "StarRail", "notepad" }, edit.Draft().Programs);
             Assert.Equal(new[] { 4, 37, 39 }, Hotkeys.KeysFor(edit.Draft()));
