@@ -12,8 +12,7 @@ using Xunit;
 // the desktop stand-in, driven by xdotool the way a person would.
 public class DesktopTests : IDisposable
 {
-    private static readonly string PadFile = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "xinput-pad0");
+    private static readonly string PadFile = Path.Combine(Run.LocalData, "xinput-pad0");
     private CapsApp app;
 
     public DesktopTests()
@@ -44,11 +43,6 @@ public class DesktopTests : IDisposable
     {
         Assert.True(Run.Until(() => Application.OpenForms.OfType<T>().Any()));
         return Application.OpenForms.OfType<T>().Single();
-    }
-
-    private static Control Find(Control root, string name)
-    {
-        return root.Controls.Find(name, true).Single();
     }
 
     private static IEnumerable<Control> AllControls(Control root)
@@ -95,13 +89,13 @@ public class DesktopTests : IDisposable
             Start(new AppSettings { GamepadToggle = GamepadChords.LeftShoulder | GamepadChords.RightShoulder, SeekSeconds = 10 }).ShowStatusWindow();
             StatusWindow panel = Open<StatusWindow>();
 
-            Assert.Equal("Caps Lock", Find(panel, "Key0").Text);
-            Assert.Equal("LB+RB", Find(panel, "Chord0").Text);
+            Assert.Equal("Caps Lock", Run.Find(panel, "Key0").Text);
+            Assert.Equal("LB+RB", Run.Find(panel, "Chord0").Text);
             Assert.Contains(AllControls(panel), control => control.Text == "后退 10 秒");
-            ((Button)Find(panel, "ToggleHotkeys")).PerformClick();
+            ((Button)Run.Find(panel, "ToggleHotkeys")).PerformClick();
 
-            Assert.True(Run.Until(() => Find(panel, "HotkeyState").Text.Contains("暂停")));
-            Assert.Equal("启用快捷键", Find(panel, "ToggleHotkeys").Text);
+            Assert.True(Run.Until(() => Run.Find(panel, "HotkeyState").Text.Contains("暂停")));
+            Assert.Equal("启用快捷键", Run.Find(panel, "ToggleHotkeys").Text);
         });
     }
 
@@ -112,14 +106,14 @@ public class DesktopTests : IDisposable
         {
             Start(new AppSettings()).ShowSettingsWindow();
             SettingsWindow settings = Open<SettingsWindow>();
-            ((Button)Find(settings, "Key0")).PerformClick();
+            ((Button)Run.Find(settings, "Key0")).PerformClick();
             PointAt(settings);
 
             Run.Tool("xdotool", "key F8");
 
-            Assert.True(Run.Until(() => Find(settings, "Key0").Text == "F8"));
-            ((Button)Find(settings, "SeekSeconds")).PerformClick();
-            ((Button)Find(settings, "SaveSettings")).PerformClick();
+            Assert.True(Run.Until(() => Run.Find(settings, "Key0").Text == "F8"));
+            ((Button)Run.Find(settings, "SeekSeconds")).PerformClick();
+            ((Button)Run.Find(settings, "SaveSettings")).PerformClick();
             Assert.True(settings.IsDisposed);
             string warning;
             AppSettings saved = AppSettings.Load(Program.SettingsFile, out warning);
@@ -134,11 +128,11 @@ public class DesktopTests : IDisposable
         Run.OnDesktop(() =>
         {
             Start(new AppSettings()).ShowSettingsWindow();
-            ((Button)Find(Open<SettingsWindow>(), "ShowChangelog")).PerformClick();
+            ((Button)Run.Find(Open<SettingsWindow>(), "ShowChangelog")).PerformClick();
 
             ChangelogWindow changelog = Open<ChangelogWindow>();
 
-            Assert.StartsWith("v1.2.11", Find(changelog, "ReleaseHistory").Text);
+            Assert.StartsWith("v1.2.11", Run.Find(changelog, "ReleaseHistory").Text);
         });
     }
 
@@ -170,7 +164,7 @@ public class DesktopTests : IDisposable
             {
                 picker.Show();
                 Assert.True(Run.Until(() => picker.Count == 2));
-                Button add = (Button)Find(picker, "AddProgram");
+                Button add = (Button)Run.Find(picker, "AddProgram");
 
                 picker.Pick("YuanShen");
                 Assert.False(add.Enabled);
@@ -235,7 +229,7 @@ public class DesktopTests : IDisposable
             string task = Path.Combine(Path.GetTempPath(), "startup.xml");
             File.WriteAllText(task, "<Task/>");
             Run.Tool("schtasks.exe", "/Create /F /TN GenshinBiliCaps /XML \"" + task + "\"");
-            string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "schtasks", "GenshinBiliCaps.xml");
+            string stored = Path.Combine(Run.LocalData, "schtasks", "GenshinBiliCaps.xml");
             Assert.True(File.Exists(stored));
             CapsApp remote = Start(new AppSettings());
             bool exited = false;

@@ -8,23 +8,17 @@ using YuanShenCaps;
 
 // Media.Find and the controls over session files in the stand-in's MediaSessions folder.
 public sealed class MediaTests : IDisposable {
-    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MediaSessions");
+    public MediaTests() { Run.ClearSessions(); }
 
-    public MediaTests() {
-        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
-        Directory.CreateDirectory(Folder);
-    }
-
-    public void Dispose() { Directory.Delete(Folder, true); }
+    public void Dispose() { Run.ClearSessions(); }
 
     // "app|title|uploader|state;…", one session file each; the client's player refuses seeks.
     static void Sessions(string list) {
         string[] items = list.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
         for (int i = 0; i < items.Length; i++) {
             string[] f = items[i].Split('|');
-            File.WriteAllLines(Path.Combine(Folder, i + ".session"), new[] {
-                "App=" + f[0], "Title=" + f[1], "Artist=" + f[2], "State=" + f[3], "Position=100", "Duration=300", "Seekable=" + (f[0] != "bilibili")
-            });
+            Run.Session(i.ToString(), string.Join(";",
+                "App=" + f[0], "Title=" + f[1], "Artist=" + f[2], "State=" + f[3], "Position=100", "Duration=300", "Seekable=" + (f[0] != "bilibili")));
         }
     }
 

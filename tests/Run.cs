@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -10,8 +11,9 @@ using System.Windows.Forms;
 // programs write.
 internal static class Run
 {
-    internal static readonly string Sessions = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MediaSessions");
+    // The local application data folder: the programs' data and the stand-ins' files.
+    internal static readonly string LocalData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    internal static readonly string Sessions = Path.Combine(LocalData, "MediaSessions");
 
     private static readonly BlockingCollection<Action> desktopWork = new BlockingCollection<Action>();
     private static readonly Thread desktop = StartDesktop();
@@ -51,6 +53,11 @@ internal static class Run
     internal static void OnDesktop(Action body)
     {
         OnDesktop(() => { body(); return true; });
+    }
+
+    internal static Control Find(Control root, string name)
+    {
+        return root.Controls.Find(name, true).Single();
     }
 
     internal static Process Mono(string program, string arguments)

@@ -20,17 +20,15 @@ public class SettingsTests : IDisposable
 
     public void Dispose() { Run.OnDesktop(window.Dispose); updater.Dispose(); }
 
-    private static Control Find(Form form, string name) { return form.Controls.Find(name, true).Single(); }
-
     // Clicks the way a user does: the window is never shown, so PerformClick would be ignored.
     private static void Click(Form form, string name)
     {
-        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Find(form, name), new object[] { EventArgs.Empty });
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Run.Find(form, name), new object[] { EventArgs.Empty });
     }
 
-    private bool CanSave { get { return Find(window, "SaveSettings").Enabled; } }
-    private string Hint { get { return Find(window, "BindingHint").Text; } }
-    private string[] Custom { get { return ((ChipList)Find(window, "CustomPrograms")).Items.ToArray(); } }
+    private bool CanSave { get { return Run.Find(window, "SaveSettings").Enabled; } }
+    private string Hint { get { return Run.Find(window, "BindingHint").Text; } }
+    private string[] Custom { get { return ((ChipList)Run.Find(window, "CustomPrograms")).Items.ToArray(); } }
 
     [Fact]
     public void SavingHandsOverTheEditedCopyAndLeavesTheSettingsGivenUntouched()
@@ -41,11 +39,11 @@ public class SettingsTests : IDisposable
         {
             Assert.Equal(new[] { "StarRail", "notepad" }, edit.Draft().Programs);
             Assert.Equal(new[] { 4, 37, 39 }, Hotkeys.KeysFor(edit.Draft()));
-            Assert.False(Find(edit, "SaveSettings").Enabled);
+            Assert.False(Run.Find(edit, "SaveSettings").Enabled);
 
-            Find(edit, "Keywords").Text = "  原神 攻略 ";
+            Run.Find(edit, "Keywords").Text = "  原神 攻略 ";
             Click(edit, "SeekSeconds");
-            Assert.True(Find(edit, "SaveSettings").Enabled);
+            Assert.True(Run.Find(edit, "SaveSettings").Enabled);
             Click(edit, "SaveSettings");
         }
         Assert.Equal("原神 攻略", stored.Keywords);
@@ -59,7 +57,7 @@ public class SettingsTests : IDisposable
     public void OnlyARealChangeCountsAsUnsaved()
     {
         // Keywords are compared trimmed and programs as a set.
-        Find(window, "Keywords").Text = " 影月月  ";
+        Run.Find(window, "Keywords").Text = " 影月月  ";
         window.RemoveProgram("YuanShen");
         window.AddProgram("YuanShen");
         Assert.Equal(new[] { "GenshinImpact", "YuanShen" }, window.Draft().Programs);
@@ -80,7 +78,7 @@ public class SettingsTests : IDisposable
 
         Click(window, "Key1");
         Assert.True(window.IsRecording);
-        Find(window, "Keywords").Text = "别的";
+        Run.Find(window, "Keywords").Text = "别的";
         // Nothing half-recorded can be saved.
         Assert.False(CanSave);
         // Modifiers alone pass through and leave the recording open.
@@ -122,7 +120,7 @@ public class SettingsTests : IDisposable
         Assert.True(window.RecordKey(65));
         Assert.False(window.IsRecording);
         Assert.Equal(65, window.Draft().ToggleKey);
-        Assert.Equal("A", Find(window, "Key0").Text);
+        Assert.Equal("A", Run.Find(window, "Key0").Text);
     }
 
     [Fact]
@@ -132,7 +130,7 @@ public class SettingsTests : IDisposable
         Click(window, "Pad0");
         window.FeedGamepad(lb);
         window.FeedGamepad(lb | a);
-        Assert.Equal("LB+A…", Find(window, "Pad0").Text);
+        Assert.Equal("LB+A…", Run.Find(window, "Pad0").Text);
         window.FeedGamepad(0);
         Assert.False(window.IsRecording);
         Assert.Equal(lb | a, window.Draft().GamepadToggle);
@@ -179,14 +177,14 @@ public class SettingsTests : IDisposable
 
         for (int i = 0; i < 40; i++) window.AddProgram("Game" + i);
         Assert.Equal(32, window.Draft().Programs.Length);
-        Assert.Equal("生效程序最多 32 个。", Find(window, "ProgramHint").Text);
+        Assert.Equal("生效程序最多 32 个。", Run.Find(window, "ProgramHint").Text);
     }
 
     [Fact]
     public void RemovingNeverLeavesTheListEmpty()
     {
         window.AddProgram("Foo");
-        ((ChipList)Find(window, "CustomPrograms")).Remove("FOO.exe");
+        ((ChipList)Run.Find(window, "CustomPrograms")).Remove("FOO.exe");
         Assert.Empty(Custom);
 
         // A preset goes with all of its processes, and comes back with all of them.
@@ -198,7 +196,7 @@ public class SettingsTests : IDisposable
 
         Click(window, "Preset0");
         Click(window, "Preset1");
-        Assert.Equal("至少保留一个生效程序。", Find(window, "ProgramHint").Text);
+        Assert.Equal("至少保留一个生效程序。", Run.Find(window, "ProgramHint").Text);
         window.RemoveProgram("starrail");
         Assert.Equal(new[] { "StarRail" }, window.Draft().Programs);
     }

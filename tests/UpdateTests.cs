@@ -67,7 +67,7 @@ public class UpdateTests
     public async Task NewerVersionIsDownloadedVerifiedAndInstalled()
     {
         byte[] installer = NewerInstaller("1.2.12", "猫娘视频遥控器");
-        string started = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "installer-args.txt");
+        string started = Path.Combine(Run.LocalData, "installer-args.txt");
         File.Delete(started);
         string notice = null;
         var site = new Site(Release("1.2.12", "Setup-1.2.12.exe", Hash(installer)), installer);
