@@ -55,6 +55,18 @@ public class ProgramTests : IDisposable
         }
     }
 
+    // A second start signals the running copy; when no copy answers, it has to say so itself.
+    [Fact]
+    public void SecondStartReportsWhetherTheRunningCopyWasSignalled()
+    {
+        Assert.False(AppActivation.ShowExisting(@"Local\GenshinBiliCaps.NoSuchCopy"));
+        using (var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\GenshinBiliCaps.TestShow"))
+        {
+            Assert.True(AppActivation.ShowExisting(@"Local\GenshinBiliCaps.TestShow"));
+            Assert.True(show.WaitOne(0));
+        }
+    }
+
     [Fact]
     public void DiagnoseWritesTheRecognitionReport()
     {

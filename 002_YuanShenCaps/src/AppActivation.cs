@@ -41,6 +41,6 @@ internal static class AppActivation
                 return false;
             }
         }
-        return true;
+        return false;
     }
 }
