@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 internal sealed class AppSettings {
     internal static readonly int[] SeekChoices = { 3, 5, 10, 15, 30 };
 
-    public string Keywords { get; set; } = "影月月";
+    public string Keywords { get; set; } = VideoFilter.DefaultKeyword;
     // Caps Lock, ← and →.
     public int ToggleKey { get; set; } = 20;
     public int BackwardKey { get; set; } = 37;
