@@ -156,9 +156,11 @@ public sealed class MediaTests : IDisposable {
         Sessions("bilibili|客户端视频|UP|Playing");
         GlobalSystemMediaTransportControlsSession session = await Media.Select(await Program.RequestManager(), "");
         Assert.True(Media.IsBilibiliClient(session));
+        // The video plays on while it is found, so the refused seek is measured from just before it.
+        double before = Media.Position(session);
         Assert.False(await Media.Within(Media.Seek(session, 5), 5000, "慢"));
         Assert.True(await Media.TogglePlayback(session));
-        Assert.Equal(100, Media.Position(session), 0);
+        Assert.Equal(before, Media.Position(session), 0.5);
     }
 
     [Fact]
