@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Automation;
-using ProcessS = System.Diagnostics.Process;
 
 internal sealed class BrowserEvidence {
     static readonly object ProbeLock = new object();
@@ -188,7 +187,7 @@ internal sealed class BrowserEvidence {
     static List<WindowCandidate> BrowserWindows(string app) {
         Dictionary<uint, string> owners = new Dictionary<uint, string>();
         // Each Process is disposed once its id and name are copied.
-        foreach (ProcessS process in ProcessS.GetProcesses()) using (process) owners[(uint)process.Id] =
+        foreach (Process process in Process.GetProcesses()) using (process) owners[(uint)process.Id] =
             process.ProcessName;
         List<WindowCandidate> windows = new List<WindowCandidate>();
         Native.EnumWindows((window, ignored) => {
