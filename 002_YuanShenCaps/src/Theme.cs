@@ -176,9 +176,9 @@ internal sealed class SoftButton : System.Windows.Forms.Button, IScaled
         // 圆角随缩放跟进：基准半径 10px，最多半高
         float radius = System.Math.Min(rect.Height / 2f, 10f * UiScale);
         // 选中状态加主色描边
-        bool slider = Checked && Enabled && !Primary;
+        bool outlined = Checked && Enabled && !Primary;
         float borderW = 1.2f * UiScale;
-        Theme.Box(g, slider ? RectangleF.Inflate(rect, -borderW / 2f, -borderW / 2f) : rect, radius, fill, slider ? Theme.Accent : Color.Empty, borderW);
+        Theme.Box(g, outlined ? RectangleF.Inflate(rect, -borderW / 2f, -borderW / 2f) : rect, radius, fill, outlined ? Theme.Accent : Color.Empty, borderW);
         if (Focused && ShowFocusCues)
         {
             // The focus ring sits inside the edge by its own width. Its radius shrinks by the same

@@ -30,7 +30,7 @@ static class Installer {
     static void Stop(string executable) {
         // Ask a running copy to shut itself down; if the event doesn't exist, no copy is
         // listening.
-        try { using (EventWaitHandle event_ = EventWaitHandle.OpenExisting(@"Local\GenshinBiliCaps.Stop")) event_.Set(); }
+        try { using (EventWaitHandle stop = EventWaitHandle.OpenExisting(@"Local\GenshinBiliCaps.Stop")) stop.Set(); }
         catch (WaitHandleCannotBeOpenedException) { }
         foreach (Process process in Process.GetProcessesByName("GenshinBiliCaps")) using (process) {
             if (process.HasExited) continue;

@@ -52,8 +52,8 @@ internal static class Installer
                         integration.StopApp();
                     }, delegate(string arguments)
                     {
-                        using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("NekoLauncher.exe"))
-                            integration.Register(icon);
+                        using (Stream launcher = Assembly.GetExecutingAssembly().GetManifestResourceStream("NekoLauncher.exe"))
+                            integration.Register(launcher);
                         Process child = Process.Start(new ProcessStartInfo(executable, arguments)
                         {
                             WorkingDirectory = directory,
