@@ -97,7 +97,7 @@ internal sealed class DesktopIntegration {
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GenshinBiliCaps"),
         Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
         Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-        @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NekoVideoRemote") { }
+        UninstallKey) { }
 
     internal DesktopIntegration(string directory, string desktop, string programs, string key) {
         DirectoryPath = Path.GetFullPath(directory);

@@ -17,7 +17,7 @@ internal sealed class CapsApp : ApplicationContext
     /// Tick polls both with a zero wait.
     /// </summary>
     private readonly EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\GenshinBiliCaps.Stop");
-    private readonly EventWaitHandle showStatus = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\GenshinBiliCaps.ShowStatus");
+    private readonly EventWaitHandle showStatus = new EventWaitHandle(false, EventResetMode.AutoReset, AppActivation.EventName);
     private readonly NotifyIcon tray;
     private readonly Icon trayIcon;
     private readonly ToolStripMenuItem enabled = new ToolStripMenuItem("启用快捷键") { Checked = true, CheckOnClick = true };
@@ -64,7 +64,7 @@ internal sealed class CapsApp : ApplicationContext
         // Updates run only when the game is not in front, no command is running, no input is held
         // and diagnostics is closed.
         updater = new UpdateService(() => settings, () => !TargetForeground() && !busy && !input.HasHeldInput && (diagnosticsWindow == null || diagnosticsWindow.IsDisposed), message => tray.ShowBalloonTip(3500, "猫娘视频遥控器", message, ToolTipIcon.Info));
-        var menu = new ContextMenuStrip { Font = new Font("Microsoft YaHei UI", 10f), Renderer = new MenuRenderer() };
+        var menu = new ContextMenuStrip { Font = new Font(Theme.FontName, 10f), Renderer = new MenuRenderer() };
         menu.Items.Add(new ToolStripMenuItem("猫娘视频遥控器 v" + Program.VersionText) { Enabled = false });
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(enabled);
@@ -74,7 +74,7 @@ internal sealed class CapsApp : ApplicationContext
         menu.Items.Add("关闭登录自启动", null, delegate
         {
             try {
-                var start = new ProcessStartInfo("schtasks.exe", "/Delete /F /TN GenshinBiliCaps");
+                var start = new ProcessStartInfo("schtasks.exe", "/Delete /F /TN " + Program.TaskName);
                 start.UseShellExecute = false;
                 start.CreateNoWindow = true;
                 using (Process.Start(start)) { }
@@ -195,7 +195,7 @@ internal sealed class CapsApp : ApplicationContext
     {
         // Shift, Ctrl, Alt and both Windows keys; the high bit of GetAsyncKeyState means the key
         // is down now.
-        foreach (int key in new[] { 0x10, 0x11, 0x12, 0x5B, 0x5C }) if ((Native.GetAsyncKeyState(key) & 0x8000) != 0) return true;
+        foreach (int key in new[] { Native.VK_SHIFT, Native.VK_CONTROL, Native.VK_MENU, Native.VK_LWIN, Native.VK_RWIN }) if ((Native.GetAsyncKeyState(key) & 0x8000) != 0) return true;
         return false;
     }
 

@@ -114,7 +114,7 @@ internal static class Program
             if (!primary)
             {
                 // When the running copy cannot be signalled, a message box appears in its place.
-                bool shown = AppActivation.ShowExisting("Local\\GenshinBiliCaps.ShowStatus");
+                bool shown = AppActivation.ShowExisting(AppActivation.EventName);
                 if (!shown)
                     MessageBox.Show("遥控器已在运行，请点击托盘图标打开状态面板。",
                         DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -42,7 +42,7 @@ internal class ScaledForm : Form {
         var key = Tuple.Create(pixels, style);
         Font font;
         if (!fonts.TryGetValue(key, out font)) {
-            font = new Font("Microsoft YaHei UI", pixels, style, GraphicsUnit.Pixel);
+            font = new Font(Theme.FontName, pixels, style, GraphicsUnit.Pixel);
             fonts.Add(key, font);
         }
         return font;

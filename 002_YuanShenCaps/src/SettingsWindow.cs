@@ -157,7 +157,7 @@ internal sealed class SettingsWindow : ScaledForm {
         // warning.
         if (name.Length == 0 || TargetPrograms.Contains(programs.ToArray(), name)) return;
         // At most 32 programs can be selected.
-        if (programs.Count >= 32) { WarnProgram("生效程序最多 32 个。"); return; }
+        if (programs.Count >= TargetPrograms.Limit) { WarnProgram("生效程序最多 32 个。"); return; }
         programs.Add(name); RefreshPrograms();
     }
     internal void RemoveProgram(string name) {
@@ -204,7 +204,7 @@ internal sealed class SettingsWindow : ScaledForm {
     private void RefreshKeywordPreview() {
         string text = keywords.Text.Trim();
         var words = VideoFilter.Words(text);
-        if (text == "影月月")
+        if (text == VideoFilter.DefaultKeyword)
             keywordPreview.Text = "默认：优先 UP 主“影月月”，其他已识别的 B站视频也可以。";
         else if (words.Length == 0)
             keywordPreview.Text = "不限内容：所有已识别的 B站视频都可以控制。";
@@ -392,7 +392,7 @@ internal sealed class SettingsWindow : ScaledForm {
     }
 
     private void RestoreDefaultKeywords(object sender, EventArgs e) {
-        keywords.Text = "影月月";
+        keywords.Text = VideoFilter.DefaultKeyword;
         keywords.Focus();
         keywords.SelectionStart = keywords.TextLength;
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 internal static class TargetPrograms {
-    private const int Limit = 32;
+    internal const int Limit = 32;
     internal static readonly string[] Default = { "YuanShen", "GenshinImpact" };
     internal static readonly GamePreset[] Mihoyo = new[] {
         new GamePreset("原神", new[] { "YuanShen", "GenshinImpact" }),
