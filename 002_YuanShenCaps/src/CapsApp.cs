@@ -156,7 +156,7 @@ internal sealed class CapsApp : ApplicationContext
             bool down = value == Native.WmKeyDown || value == Native.WmSysKeyDown;
             bool up = value == Native.WmKeyUp || value == Native.WmSysKeyUp;
             // Returning nonzero swallows the key so the game never sees a bound press.
-            if (HandleInput(key, down, up)) return (nint)1;
+            if (HandleInput(key, down, up)) return 1;
         }
         return Native.CallNextHookEx(hook, code, message, data);
     }
@@ -169,7 +169,7 @@ internal sealed class CapsApp : ApplicationContext
             // Offset 8 of the low-level mouse struct is mouseData, past the 8-byte point; MouseKey
             // turns it into a key code or 0 for unhandled messages.
             int key = Hotkeys.MouseKey((int)message, (uint)Marshal.ReadInt32(data, 8), out down, out up);
-            if (key != 0 && HandleInput(key, down, up)) return (nint)1;
+            if (key != 0 && HandleInput(key, down, up)) return 1;
         }
         return Native.CallNextHookEx(mouseHook, code, message, data);
     }

@@ -180,9 +180,8 @@ internal sealed class ChipList : Control, IScaled
         OverflowMenu.Font = Font;
         foreach (string item in HiddenItems)
         {
-            string name = item;
-            ToolStripMenuItem menu = new ToolStripMenuItem("移除 " + name) { Padding = new Padding(4, 5, 4, 5) };
-            menu.Click += delegate { Remove(name); };
+            ToolStripMenuItem menu = new ToolStripMenuItem("移除 " + item) { Padding = new Padding(4, 5, 4, 5) };
+            menu.Click += delegate { Remove(item); };
             OverflowMenu.Items.Add(menu);
         }
         // Opens 4 scaled pixels under the "more" chip.
