@@ -26,7 +26,7 @@ internal sealed class BrowserEvidence {
         return !string.IsNullOrWhiteSpace(mediaTitle) && windowTitle.IndexOf(mediaTitle.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    static bool HasBilibiliMarker(string title) {
+    internal static bool HasBilibiliMarker(string title) {
         return title.IndexOf("bilibili", StringComparison.OrdinalIgnoreCase) >= 0 || title.Contains("哔哩哔哩");
     }
 

@@ -255,7 +255,7 @@ internal static class Media {
     static bool IsClientApp(string app) {
         app = app ?? "";
         return !BrowserApps.Keys.Any(process => BrowserMatches(app, process))
-            && (app.IndexOf("bilibili", StringComparison.OrdinalIgnoreCase) >= 0 || app.Contains("哔哩哔哩"));
+            && BrowserEvidence.HasBilibiliMarker(app);
     }
 
     // The app id is a browser's ("chrome.exe", "Chrome", "MSEdge", a path, Firefox's hash), and that
@@ -263,9 +263,6 @@ internal static class Media {
     internal static bool BrowserMatches(string app, string processName) {
         string[] ids;
         if (processName == null || !BrowserApps.TryGetValue(processName, out ids)) return false;
-        string name = (app ?? "").Trim();
-        name = name.Substring(name.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name.Substring(0, name.Length - 4);
-        return ids.Contains(name, StringComparer.OrdinalIgnoreCase);
+        return ids.Contains(TargetPrograms.Normalize(app), StringComparer.OrdinalIgnoreCase);
     }
 }
